@@ -7,7 +7,7 @@ using System.Windows.Forms;
 // Main window: folder choice (auto-detect from OBS or manual), watch toggle, startup, tray.
 // Theme comes from Theme.cs and the Ui primitives in Ui.cs.
 class MainForm : Form {
-    private const string AppName = "JalraTro";
+    internal const string AppName = "JalraTro";
 
     private const string HelpText =
         "JalraTro - organizes your OBS clips so they show up in the NVIDIA Alt+Z gallery\r\n" +
