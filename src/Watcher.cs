@@ -212,9 +212,7 @@ class Watcher
         {
             get
             {
-                Box xtra = udta.GetChild(XtraType);
-                if (xtra == null || xtra.Data == null) return null;
-                byte[] d = xtra.Data.Data;
+                byte[] d = Xtra;
                 foreach (var e in Entries(d))
                 {
                     if (e.name != Attribute) continue;
@@ -230,8 +228,7 @@ class Watcher
             set
             {
                 // The other attributes are kept as they are; WM/EncodedBy goes last.
-                Box xtra = udta.GetChild(XtraType);
-                byte[] d = xtra == null || xtra.Data == null ? new byte[0] : xtra.Data.Data;
+                byte[] d = Xtra;
                 MemoryStream m = new MemoryStream();
                 foreach (var e in Entries(d))
                     if (e.name != Attribute) m.Write(d, e.start, e.size);
@@ -247,6 +244,16 @@ class Watcher
                 m.Write(text, 0, text.Length);
                 udta.RemoveChild(XtraType);
                 udta.AddChild(new XtraBox(m.ToArray()));
+            }
+        }
+
+        // The payload of udta's Xtra box, empty when there is none.
+        private byte[] Xtra
+        {
+            get
+            {
+                Box xtra = udta.GetChild(XtraType);
+                return xtra == null || xtra.Data == null ? new byte[0] : xtra.Data.Data;
             }
         }
 
