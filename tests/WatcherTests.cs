@@ -53,12 +53,9 @@ public class WatcherTests : Sandbox
     [Fact]
     public void TagsTheClipsInTheFolderOnlyAndKeepsTheirMedia()
     {
-        string sub = Path.Combine(Root, "clips", "sub");
-        Directory.CreateDirectory(sub);
-        string folder = Path.GetDirectoryName(sub);
+        string folder = Path.Combine(Root, "clips");
+        Directory.CreateDirectory(folder);
         foreach (string s in new[] { "obs.mp4", "faststart.mp4", "clip.mkv", "tagged.mp4" }) Put(s, folder);
-        string nested = Put("obs.mp4", sub);
-        File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a clip");
         byte[] fastBefore = File.ReadAllBytes(Data("faststart.mp4"));
 
         Watcher w = Watch(folder);
@@ -67,8 +64,6 @@ public class WatcherTests : Sandbox
         Assert.Equal(1, w.Already);
         Assert.Equal(0, w.Failed);
         Assert.Contains("Stamped faststart.mp4", log);
-        Assert.Equal(File.ReadAllBytes(Data("obs.mp4")), File.ReadAllBytes(nested));
-        Assert.Equal("not a clip", File.ReadAllText(Path.Combine(folder, "notes.txt")));
 
         byte[] value = Encoding.ASCII.GetBytes("WM/EncodedBy").Concat(new byte[] { 0, 0, 0, 1, 0, 0, 0, 28, 0, 8 })
             .Concat(Encoding.Unicode.GetBytes("NVIDIA APP\0")).ToArray();
@@ -99,10 +94,19 @@ public class WatcherTests : Sandbox
     [Fact]
     public void NewClipsAreTaggedUntilStopAndBadOnesCountAsFailed()
     {
+        // Neither a clip in a subfolder nor another file is queued at Start; the new clip, queued
+        // after them, is handled last.
+        string sub = Path.Combine(Root, "sub");
+        Directory.CreateDirectory(sub);
+        string nested = Put("obs.mp4", sub);
+        File.WriteAllText(Path.Combine(Root, "notes.txt"), "not a clip");
         Watcher w = Watch(Root);
         Assert.Equal("Watching " + Root + " for new .mp4/.mkv clips.", log[0]);
         Put("obs.mp4", Root, "new.mp4");
-        Assert.True(Wait(() => w.Stamped == 1));
+        Assert.True(Wait(() => log.Contains("Stamped new.mp4")));
+        Assert.Equal(1, w.Stamped);
+        Assert.Equal(0, w.Failed);
+        Assert.Equal(File.ReadAllBytes(Data("obs.mp4")), File.ReadAllBytes(nested));
 
         File.WriteAllText(Path.Combine(Root, "broken.mp4"), "this is no video");
         Assert.True(Wait(() => w.Failed == 1));
