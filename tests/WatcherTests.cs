@@ -27,13 +27,6 @@ public class WatcherTests : Sandbox
         return path;
     }
 
-    private static bool Wait(Func<bool> until)
-    {
-        DateTime end = DateTime.UtcNow.AddSeconds(20);
-        while (!until() && DateTime.UtcNow < end) System.Threading.Thread.Sleep(50);
-        return until();
-    }
-
 
     // The payload of the first box on the path, e.g. "moov", "trak", "mdia", "minf", "stbl", "stco".
     private static byte[] Box(byte[] b, params string[] path)
@@ -59,7 +52,7 @@ public class WatcherTests : Sandbox
         byte[] fastBefore = File.ReadAllBytes(Data("faststart.mp4"));
 
         Watcher w = Watch(folder);
-        Assert.True(Wait(() => w.Stamped + w.Already == 4));
+        Assert.True(Pump(() => w.Stamped + w.Already == 4, 20000));
         Assert.Equal(3, w.Stamped);
         Assert.Equal(1, w.Already);
         Assert.Equal(0, w.Failed);
@@ -86,7 +79,7 @@ public class WatcherTests : Sandbox
 
         // Read back by a new watcher, every tagged clip is already OK.
         Watcher again = Watch(folder);
-        Assert.True(Wait(() => again.Already == 4));
+        Assert.True(Pump(() => again.Already == 4, 20000));
         Assert.Equal(0, again.Stamped);
         again.Stop();
     }
@@ -103,13 +96,13 @@ public class WatcherTests : Sandbox
         Watcher w = Watch(Root);
         Assert.Equal("Watching " + Root + " for new .mp4/.mkv clips.", log[0]);
         Put("obs.mp4", Root, "new.mp4");
-        Assert.True(Wait(() => log.Contains("Stamped new.mp4")));
+        Assert.True(Pump(() => log.Contains("Stamped new.mp4"), 20000));
         Assert.Equal(1, w.Stamped);
         Assert.Equal(0, w.Failed);
         Assert.Equal(File.ReadAllBytes(Data("obs.mp4")), File.ReadAllBytes(nested));
 
         File.WriteAllText(Path.Combine(Root, "broken.mp4"), "this is no video");
-        Assert.True(Wait(() => w.Failed == 1));
+        Assert.True(Pump(() => w.Failed == 1, 20000));
         Assert.Contains(log, l => l.StartsWith("Failed to tag broken.mp4: "));
 
         w.Stop();
