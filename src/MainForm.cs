@@ -408,7 +408,7 @@ class MainForm : Form {
         // on.
         if (!ObsConfig.SamePath(newEffective, oldEffective) && watcher != null) {
             AddLog("OBS save folder changed - now watching " + newEffective);
-            StopWatching();
+            StopWatching(false);
             StartWatching(true);
         } else if (watcher == null && settings.AutoStart && FolderExists(newEffective)) {
             StartWatching(false);
@@ -438,7 +438,7 @@ class MainForm : Form {
 
         string newEffective = EffectiveFolder;
         if (watcher != null) {
-            if (!ObsConfig.SamePath(newEffective, oldEffective)) { StopWatching(); StartWatching(true); }
+            if (!ObsConfig.SamePath(newEffective, oldEffective)) { StopWatching(false); StartWatching(true); }
         } else if (settings.AutoStart && !licenseLocked && FolderExists(newEffective)) {
             StartWatching(false);
         }
@@ -675,9 +675,11 @@ class MainForm : Form {
         UpdateStatus();
     }
 
-    private void StopWatching() {
+    // A restart on a moved folder is no pause (pause=false): AutoStart stays saved, so if the new
+    // folder doesn't exist yet, Detect or the next launch starts watching once it does.
+    private void StopWatching(bool pause = true) {
         if (watcher != null) { watcher.Stop(); watcher = null; }
-        settings.AutoStart = false; settings.Save();
+        if (pause) { settings.AutoStart = false; settings.Save(); }
         btnStart.Text = "Start watching";
         Ui.Primary(btnStart);
         pill.SetState("Paused", Theme.Amber);

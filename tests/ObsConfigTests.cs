@@ -104,6 +104,12 @@ public class ObsConfigTests : Sandbox
         Obs("[Output]", "Mode=Simple", "[SimpleOutput]", "FilePath=" + Path.Combine(Videos, "gone"));
         Call(f, "Detect", false);
         Assert.Equal("OBS saves clips to a folder that doesn't exist", Get<Label>(f, "lblFolderHead").Text);
+        // Watching is not paused by the move: it resumes once the folder appears, now or next start.
+        Assert.Null(Get<Watcher>(f, "watcher"));
+        Assert.True(Settings.Load().AutoStart);
+        Directory.CreateDirectory(Path.Combine(Videos, "gone"));
+        Call(f, "Detect", false);
+        Assert.Equal(Path.Combine(Videos, "gone"), Get<string>(f, "watchFolder"));
         Exit(f);
     }
 
