@@ -643,7 +643,7 @@ class MainForm : Form {
         UpdateFolderUi();
         // SetFolder never starts a watcher that was paused. It only restarts a running one on the
         // new path.
-        if (watcher != null) { StopWatching(); StartWatching(true); }
+        if (watcher != null) { StopWatching(false); StartWatching(true); }
     }
 
     private void ShowNoFolder() {
