@@ -247,7 +247,7 @@ class StatusPill : Control
         using (SolidBrush halo = new SolidBrush(Theme.Blend(color, pb, 0.25)))
             g.FillEllipse(halo, dx - s * 0.5f, (Height - s * 2f) / 2f, s * 2f, s * 2f);
         using (SolidBrush b = new SolidBrush(color))
-            g.FillEllipse(b, dx + 0f, (Height - s) / 2f, s, s);
+            g.FillEllipse(b, dx, (Height - s) / 2f, s, s);
 
         Rectangle tr = new Rectangle((int)(dx + s + Ui.S(8)), 0, Width - (int)(dx + s + Ui.S(8)), Height);
         TextRenderer.DrawText(g, Text, Font, tr, color,
@@ -355,7 +355,7 @@ class ActivityList : ListBox
             if (SelectedItem != null) { try { Clipboard.SetText(SelectedItem.ToString()); } catch { } }
         });
         ContextMenu.MenuItems.Add("Copy all", delegate {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             // Items are stored newest-first, so walking from the end copies the log oldest-first,
             // in time order.
             for (int i = Items.Count - 1; i >= 0; i--) sb.AppendLine(Items[i].ToString());
