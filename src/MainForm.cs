@@ -55,7 +55,7 @@ class MainForm : Form {
     private Toggle chkStartup;
     private StatusPill pill;
     private Label lblStatus, lblTip;
-    private ActivityList txtLog;
+    private ActivityList activityList;
     private NotifyIcon tray = new NotifyIcon();
 
     private Settings settings;
@@ -223,13 +223,13 @@ class MainForm : Form {
         lhint.Size = Ui.Z(260, 20);
         lhint.Location = new Point(lc.Width - Ui.S(18) - lhint.Width, Ui.S(12));
         lhint.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-        txtLog = new ActivityList();
-        txtLog.Location = Ui.P(10, 40);
+        activityList = new ActivityList();
+        activityList.Location = Ui.P(10, 40);
         // The list fills the card below the 40-unit caption band, with a 10-unit margin on each
         // side and at the bottom.
-        txtLog.Size = new Size(lc.Width - Ui.S(20), lc.Height - Ui.S(40) - Ui.S(10));
-        txtLog.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-        lc.Controls.Add(lcap); lc.Controls.Add(lhint); lc.Controls.Add(txtLog);
+        activityList.Size = new Size(lc.Width - Ui.S(20), lc.Height - Ui.S(40) - Ui.S(10));
+        activityList.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+        lc.Controls.Add(lcap); lc.Controls.Add(lhint); lc.Controls.Add(activityList);
 
         Controls.Add(brand); Controls.Add(sub); Controls.Add(pill);
         Controls.Add(fc); Controls.Add(btnStart); Controls.Add(lblStatus);
@@ -709,7 +709,7 @@ class MainForm : Form {
         // Log lines come from the watcher and the license thread as well, so the same marshalling
         // applies here.
         if (this.InvokeRequired) { try { this.BeginInvoke((Action<string>)AddLog, m); } catch { } return; }
-        txtLog.Add(m);
+        activityList.Add(m);
     }
 
     // Adds / removes the Startup-folder shortcut (starts hidden in tray at login).

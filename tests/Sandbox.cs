@@ -120,7 +120,7 @@ public abstract class Sandbox : IDisposable
 
     internal static string Log(MainForm f)
     {
-        ListBox log = Get<ListBox>(f, "txtLog");
+        ListBox log = Get<ListBox>(f, "activityList");
         string[] lines = new string[log.Items.Count];
         for (int i = 0; i < lines.Length; i++) lines[i] = log.Items[i].ToString();
         return string.Join("\n", lines);
