@@ -120,7 +120,7 @@ class Card : Panel
     }
 }
 
-// Brand mark: logo (or the TG fallback) + "JALRATRO".
+// Brand mark: logo (or the TG fallback) + "TESTICLE GAMING".
 class Brand : Control
 {
     public Brand()
